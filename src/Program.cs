@@ -29,6 +29,7 @@ namespace PelnoMex.TrayIcon
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.Run(new MainForm(environment, info));
+                mutex.ReleaseMutex();
             }
         }
 

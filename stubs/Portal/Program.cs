@@ -14,7 +14,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 
-namespace Portal
+namespace PelnoMex.Stubs.Portal
 {
     public static class Program
     {

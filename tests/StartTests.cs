@@ -1,0 +1,45 @@
+using DotNetBrowser.Browser.Dialogs.Handlers;
+using DotNetBrowser.Passwords.Handlers;
+using DotNetBrowser.Permissions.Handlers;
+using System.IO;
+using Xunit;
+using static PelnoMex.Tests.App;
+
+namespace PelnoMex.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void Start_LoadsDesktopPage_TitlesWindowAndTray_SetsUpEngine()
+        {
+            var form = Start(fresh: true);
+            Assert.Equal("Client Portal - Desktop", form.browser.Title);
+            Assert.Equal("CLIENT PORTAL", Ui(() => form.Text));
+            Assert.Equal("Client Portal", form.notifyIcon1.Text);
+            Assert.False(Ui(() => ((System.Windows.Forms.Control)Field(form, "pnlInit")).Visible));
+            Assert.True(form.browser.SelectCertificateHandler.Handle(new SelectCertificateParameters()).IsCancelled);
+            Assert.Equal(SavePasswordResponse.NeverSave, form.browser.Passwords.SavePasswordHandler.Handle(new SavePasswordParameters()));
+            Assert.True(form.engine.Profiles.Default.Permissions.RequestPermissionHandler.Handle(new RequestPermissionParameters()).IsGranted);
+            Assert.Equal(new[] { "en-US" }, form.engine.Profiles.Default.SpellChecker.DictionaryNames);
+            Assert.Equal("pcapplication", form.browser.MainFrame.LocalStorage["source"]);
+        }
+
+        [Fact]
+        public void Logging_WritesBothLogsInDownloads_ClearedAtStart()
+        {
+            Quit();
+            Directory.CreateDirectory(Downloads);
+            File.WriteAllText(Path.Combine(Downloads, "clientlogging.log"), "old run");
+            File.WriteAllText(Path.Combine(Downloads, "clientbrowser.log"), "old run");
+            Start(fresh: true);
+            var log = File.ReadAllText(Path.Combine(Downloads, "clientlogging.log"));
+            Assert.StartsWith("PelnoMex Desktop Application start", log);
+            Assert.Contains("Initializing portal", log);
+            WaitFor(() => File.ReadAllText(Path.Combine(Downloads, "clientbrowser.log")).Contains(Portal + "/desktop"));
+            Assert.DoesNotContain("old run", File.ReadAllText(Path.Combine(Downloads, "clientbrowser.log")));
+
+            Start(fresh: true, logging: "false");
+            Assert.False(File.Exists(Path.Combine(Downloads, "clientlogging.log")) && File.ReadAllText(Path.Combine(Downloads, "clientlogging.log")).Contains(Portal));
+        }
+    }
+}
