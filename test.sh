@@ -9,4 +9,9 @@ done
 dotnet build PelnoMex.slnx -nologo -v quiet
 export MONO_IOMAP=all LD_LIBRARY_PATH="$PWD/stubs/Win32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472)
-xvfb-run -a -s "-screen 0 1600x1000x24" mono "$runner/xunit.console.exe" tests/bin/Debug/net48/PelnoMex.Tests.dll -noshadow -noappdomain "$@"
+log=$(mktemp)
+status=0
+xvfb-run -a -s "-screen 0 1600x1000x24" mono "$runner/xunit.console.exe" tests/bin/Debug/net48/PelnoMex.Tests.dll \
+    -noshadow -noappdomain "$@" 2>&1 | tee "$log" || status=$?
+awk -F'[:,]' '/Total:/ { print $2 - $6 - $8 " passed, " $4 + $6 " failed, " $8 " skipped" }' "$log"
+exit $status

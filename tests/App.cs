@@ -62,15 +62,21 @@ namespace PelnoMex.Tests
                     Program.Main(new string[0]);
                 });
                 ui.SetApartmentState(ApartmentState.STA);
+                ui.IsBackground = true;
                 ui.Start();
                 WaitFor(() => Form.IsHandleCreated && Form.browser.Url == Portal + "/desktop" && Bridge != null);
             }
             return Form;
         }
 
+        static App()
+        {
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Quit();
+        }
+
         public static void Quit()
         {
-            if (ui != null && ui.IsAlive)
+            if (ui != null && ui.IsAlive && Form.IsHandleCreated)
             {
                 Ui(() =>
                 {
@@ -79,8 +85,10 @@ namespace PelnoMex.Tests
                 });
                 Assert(ui.Join(20000), "the program did not quit");
             }
-            portal?.Kill();
-            portal = null;
+            if (portal != null && !portal.HasExited)
+            {
+                portal.Kill();
+            }
         }
 
         private static void StartPortal()
@@ -96,7 +104,6 @@ namespace PelnoMex.Tests
             });
             portal.OutputDataReceived += (sender, e) => { };
             portal.BeginOutputReadLine();
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Quit();
             WaitFor(() => new WebClient().DownloadString(Portal + "/desktop").Length > 0);
         }
 
@@ -175,6 +182,19 @@ namespace PelnoMex.Tests
             T form = null;
             WaitFor(() => (form = Ui(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible))) != null);
             return form;
+        }
+
+        /// <summary>
+        /// The user drags a region on the capture form.
+        /// </summary>
+        public static void Drag(CaptureForm capture)
+        {
+            Ui(() =>
+            {
+                Call(capture, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0));
+                Call(capture, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 50, 30, 0));
+                Call(capture, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 50, 30, 0));
+            });
         }
 
         public static object Field(object target, string name)
