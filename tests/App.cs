@@ -30,6 +30,7 @@ namespace PelnoMex.Tests
 
         public static string Portal { get; private set; }
         public static MainForm Form => MainForm.mainForm;
+        public static bool Running => ui.IsAlive;
 
         /// <summary>
         /// The bridge object that the program injected into the portal page's window.
@@ -41,7 +42,7 @@ namespace PelnoMex.Tests
         /// </summary>
         public static MainForm Start(bool fresh = false, string logging = "true")
         {
-            if (fresh || ui == null || !ui.IsAlive)
+            if (fresh || ui == null || !ui.IsAlive || !Form.IsHandleCreated)
             {
                 Quit();
                 StartPortal();
