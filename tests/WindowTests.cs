@@ -121,9 +121,11 @@ namespace PelnoMex.Tests
         public void ScreenCapture_PutsSelectedRegionOnClipboard()
         {
             var form = Start();
+            Ui(() => Clipboard.Clear());
             Handler(form, "screenCaptureToolStripMenuItem_Click");
             Drag(Window<CaptureForm>());
-            WaitFor(() => Ui(() => Clipboard.GetImage()?.Size == new System.Drawing.Size(40, 20)));
+            // Mono's clipboard gives no image back to its owner: it can only tell that it holds one.
+            WaitFor(() => Ui(() => Clipboard.ContainsImage()));
         }
 
         [Fact]
@@ -185,8 +187,8 @@ namespace PelnoMex.Tests
                     SpellCheckMenu = new SpellCheckMenu { MisspelledWord = "teh", DictionarySuggestions = new[] { "the", "ten" } }
                 });
                 Menu menu = null;
-                WaitFor(() => (menu = Ui(() => ((Hashtable)typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd").GetField("windows", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null)).Values.Cast<object>()
-                    .Select(hwnd => Control.FromHandle((IntPtr)Field(hwnd, "handle"))).Where(c => c != null && c.Visible && c.GetType().Name == "PopUpWindow").Select(c => (Menu)Field(c, "menu")).FirstOrDefault())) != null);
+                WaitFor(() => (menu = Ui(() => ((Hashtable)typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd").GetField("windows", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null)).Keys.OfType<IntPtr>()
+                    .Select(Control.FromHandle).Where(c => c != null && c.Visible && c.GetType().Name == "PopUpWindow").Select(c => Field(c, "menu")).OfType<ContextMenu>().FirstOrDefault())) != null);
                 Assert.Equal(new[] { "the", "ten", "Add to Dictionary" }, Ui(() => menu.MenuItems.Cast<MenuItem>().Select(m => m.Text).ToArray()));
                 Ui(() =>
                 {
