@@ -86,6 +86,12 @@ namespace PelnoMex.Tests
                 });
                 Assert(ui.Join(20000), "the program did not quit");
             }
+            else if (ui != null && ui.IsAlive)
+            {
+                // A program left in a modal loop by a failed test: end it, so that the next one starts.
+                ui.Abort();
+                ui.Join(5000);
+            }
             if (portal != null && !portal.HasExited)
             {
                 portal.Kill();

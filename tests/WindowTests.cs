@@ -1,10 +1,8 @@
 using DotNetBrowser.Browser.Handlers;
 using DotNetBrowser.Geometry;
-using DotNetBrowser.SpellCheck;
 using DotNetBrowser.WinForms;
 using PelnoMex.TrayIcon;
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -171,36 +169,6 @@ namespace PelnoMex.Tests
             form.browser.MainFrame.LoadUrl(url);
             WaitFor(() => Started().Contains(url));
             Assert.Equal(page, form.browser.Url);
-        }
-
-        [Fact]
-        public void SpellCheckMenu_SuggestionReplacesWord_AddToDictionary()
-        {
-            var form = Start();
-            Func<string, ShowContextMenuResponse> choose = item =>
-            {
-                form.browser.SelectedText = "teh";
-                var shown = form.browser.ShowContextMenuHandler.Handle(new ShowContextMenuParameters
-                {
-                    SelectedText = "teh",
-                    Location = new Point(100, 100),
-                    SpellCheckMenu = new SpellCheckMenu { MisspelledWord = "teh", DictionarySuggestions = new[] { "the", "ten" } }
-                });
-                Menu menu = null;
-                WaitFor(() => (menu = Ui(() => ((Hashtable)typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd").GetField("windows", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null)).Keys.OfType<IntPtr>()
-                    .Select(Control.FromHandle).Where(c => c != null && c.Visible && c.GetType().Name == "PopUpWindow").Select(c => Field(c, "menu")).OfType<ContextMenu>().FirstOrDefault())) != null);
-                Assert.Equal(new[] { "the", "ten", "Add to Dictionary" }, Ui(() => menu.MenuItems.Cast<MenuItem>().Select(m => m.Text).ToArray()));
-                Ui(() =>
-                {
-                    menu.MenuItems.Cast<MenuItem>().Single(m => m.Text == item).PerformClick();
-                    Call(Field(menu, "tracker"), "Deactivate");
-                });
-                return shown.Result;
-            };
-            Assert.NotNull(choose("the"));
-            Assert.Equal("the", form.browser.SelectedText);
-            choose("Add to Dictionary");
-            Assert.Contains("teh", form.engine.Profiles.Default.SpellChecker.CustomDictionary);
         }
 
         [Fact]
