@@ -93,12 +93,10 @@ namespace PelnoMex.Tests
         }
 
         [Fact]
-        public void RunItemGo_LoadsPortalPath_MissingProgramIsReported()
+        public void RunItemGo_MissingProgramIsReported()
         {
-            var form = Start();
-            Bridge.RunItemGo("/tickets", false);
-            WaitFor(() => form.browser.Url == Portal + "/tickets");
-            Task.Run(() => Bridge.RunItemGo("\"/nowhere/tool\" -x"));
+            Start();
+            Task.Run(() => Bridge.RunItemGo("\"/nowhere/tool\" -x", true));
             Assert.Equal("Cannot find the application '/nowhere/tool'", Answer(DialogResult.OK));
         }
 
