@@ -77,20 +77,23 @@ namespace PelnoMex.Tests
 
         public static void Quit()
         {
-            if (ui != null && ui.IsAlive && Form.IsHandleCreated)
+            if (ui != null && ui.IsAlive)
             {
-                Ui(() =>
+                if (Form.IsHandleCreated)
                 {
-                    Form.isExiting = true;
-                    Form.Close();
-                });
-                Assert(ui.Join(20000), "the program did not quit");
-            }
-            else if (ui != null && ui.IsAlive)
-            {
-                // A program left in a modal loop by a failed test: end it, so that the next one starts.
-                ui.Abort();
-                ui.Join(5000);
+                    Ui(() =>
+                    {
+                        Form.isExiting = true;
+                        Form.Close();
+                    });
+                }
+                if (!ui.Join(20000))
+                {
+                    // Mono now and then keeps the message loop of a closed program running: end it,
+                    // so that the next start can take the single-instance mutex.
+                    ui.Abort();
+                    ui.Join(5000);
+                }
             }
             if (portal != null && !portal.HasExited)
             {

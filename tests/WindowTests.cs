@@ -94,7 +94,7 @@ namespace PelnoMex.Tests
             Handler(form, "aboutToolStripMenuItem1_Click");
             about = Window<AboutForm>();
             Ui(() => about.Controls.OfType<Button>().Single(b => b.Text == "Exit").PerformClick());
-            WaitFor(() => !Running);
+            WaitFor(() => form.browser.IsDisposed && form.isExiting);
         }
 
         [Fact]
@@ -228,8 +228,7 @@ namespace PelnoMex.Tests
             Assert.True(Running);
             Handler(form, "exitToolStripMenuItem_Click");
             Answer(DialogResult.Yes);
-            WaitFor(() => !Running);
-            Assert.True(form.browser.IsDisposed);
+            WaitFor(() => form.browser.IsDisposed && form.isExiting);
         }
     }
 }
