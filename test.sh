@@ -11,7 +11,9 @@ export MONO_IOMAP=all LD_LIBRARY_PATH="$PWD/stubs/Win32${LD_LIBRARY_PATH:+:$LD_L
 runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net472)
 log=$(mktemp)
 status=0
-xvfb-run -a -s "-screen 0 1600x1000x24" mono "$runner/xunit.console.exe" tests/bin/Debug/net48/PelnoMex.Tests.dll \
+# xvfb-run does not wait for its Xvfb to end: a display number of this run's own keeps a run
+# that follows at once off a server that is still shutting down.
+xvfb-run -a -n $((100 + $$ % 500)) -s "-screen 0 1600x1000x24" mono "$runner/xunit.console.exe" tests/bin/Debug/net48/PelnoMex.Tests.dll \
     -noshadow -noappdomain "$@" 2>&1 | tee "$log" || status=$?
 awk -F'[:,]' '/Total:/ { print $2 - $6 - $8 " passed, " $4 + $6 " failed, " $8 " skipped" }' "$log"
 exit $status

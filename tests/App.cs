@@ -61,6 +61,9 @@ namespace PelnoMex.Tests
                     marshaling.CreateControl();
                     typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, marshaling);
                     Program.Main(new string[0]);
+                    // Mono's NotifyIcon(IContainer) does not join the container, so closing the form leaves
+                    // the icon to its finalizer, which fails at exit once X is closed: dispose it here.
+                    MainForm.mainForm?.notifyIcon1.Dispose();
                 });
                 ui.SetApartmentState(ApartmentState.STA);
                 ui.IsBackground = true;
@@ -110,10 +113,13 @@ namespace PelnoMex.Tests
             portal = Process.Start(new ProcessStartInfo("mono", Path.Combine(Bin, "Portal.exe") + " " + Portal.Split(':')[2])
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
             });
             portal.OutputDataReceived += (sender, e) => { };
+            portal.ErrorDataReceived += (sender, e) => { };
             portal.BeginOutputReadLine();
+            portal.BeginErrorReadLine();
             WaitFor(() => new WebClient().DownloadString(Portal + "/desktop").Length > 0);
         }
 

@@ -1,10 +1,12 @@
 using DotNetBrowser.Browser.Handlers;
 using DotNetBrowser.Geometry;
+using DotNetBrowser.SpellCheck;
 using DotNetBrowser.WinForms;
 using PelnoMex.TrayIcon;
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Xunit;
@@ -169,6 +171,34 @@ namespace PelnoMex.Tests
             form.browser.MainFrame.LoadUrl(url);
             WaitFor(() => Started().Contains(url));
             Assert.Equal(page, form.browser.Url);
+        }
+
+        [Fact]
+        public void SpellCheckMenu_SuggestionReplacesWord_AddToDictionary()
+        {
+            var form = Start();
+            Func<string, ShowContextMenuResponse> choose = text =>
+            {
+                form.browser.SelectedText = "teh";
+                var shown = form.browser.ShowContextMenuHandler.Handle(new ShowContextMenuParameters
+                {
+                    SelectedText = "teh",
+                    Location = new Point(100, 100),
+                    SpellCheckMenu = new SpellCheckMenu { MisspelledWord = "teh", DictionarySuggestions = new[] { "the", "ten" } }
+                });
+                // The open menu's tracker, which Mono gives the form, picks the item as a click does.
+                object tracker = null;
+                Menu menu = null;
+                WaitFor(() => Ui(() => (tracker = typeof(Control).GetProperty("ActiveTracker", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)) != null
+                    && ((Control)Field(menu = (Menu)Field(tracker, "TopMenu"), "Wnd"))?.Visible == true));
+                Assert.Equal(new[] { "the", "ten", "Add to Dictionary" }, Ui(() => menu.MenuItems.Cast<MenuItem>().Select(m => m.Text).ToArray()));
+                Ui(() => Call(tracker, "SelectItem", menu, menu.MenuItems.Cast<MenuItem>().Single(m => m.Text == text), true));
+                return shown.Result;
+            };
+            Assert.NotNull(choose("the"));
+            Assert.Equal("the", form.browser.SelectedText);
+            Assert.NotNull(choose("Add to Dictionary"));
+            Assert.Contains("teh", form.engine.Profiles.Default.SpellChecker.CustomDictionary);
         }
 
         [Fact]
