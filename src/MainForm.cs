@@ -821,7 +821,7 @@ namespace PelnoMex.TrayIcon
                 {
                     Log("Set hotkey: " + hotkeys);
                     var fixHotkeys = hotkeys.Trim().ToLower();
-                    var key = Convert.ToChar(hotkeys.ToUpper().Trim().Substring(hotkeys.Length - 1, 1));
+                    var key = Convert.ToChar(hotkeys.ToUpper().Trim().Substring(fixHotkeys.Length - 1, 1));
                     PelnoMex.TrayIcon.ModifierKeys mk = PelnoMex.TrayIcon.ModifierKeys.None;
                     if (fixHotkeys.Contains("alt")) { mk = mk | PelnoMex.TrayIcon.ModifierKeys.Alt; }
                     if (fixHotkeys.Contains("ctrl")) { mk = mk | PelnoMex.TrayIcon.ModifierKeys.Control; }

@@ -27,6 +27,7 @@ namespace PelnoMex.Tests
         private static readonly string Bin = Path.GetDirectoryName(typeof(App).Assembly.Location);
         private static Process portal;
         private static Thread ui;
+        private static string settings;
 
         public static string Portal { get; private set; }
         public static MainForm Form => MainForm.mainForm;
@@ -38,12 +39,14 @@ namespace PelnoMex.Tests
         public static MainForm.ShellHandler Bridge => (MainForm.ShellHandler)Form.browser.MainFrame.ExecuteJavaScript<IJsObject>("window").Result.Properties["PelnoMexShellHandler"];
 
         /// <summary>
-        /// The running program; fresh: a new portal (messages as seeded) and a new start.
+        /// The running program with these settings; fresh: a new portal (messages as seeded) and a new start.
         /// </summary>
-        public static MainForm Start(bool fresh = false, string logging = "true")
+        public static MainForm Start(bool fresh = false, string logging = "true", string hotKeys = "ctrl+alt+h", string autoUpdate = "true")
         {
-            if (fresh || ui == null || !ui.IsAlive || !Form.IsHandleCreated)
+            var arguments = logging + " list \"" + hotKeys + "\" " + autoUpdate;
+            if (fresh || arguments != settings || ui == null || !ui.IsAlive || !Form.IsHandleCreated)
             {
+                settings = arguments;
                 Quit();
                 StartPortal();
                 var root = Bin;
@@ -51,7 +54,7 @@ namespace PelnoMex.Tests
                 {
                     root = Path.GetDirectoryName(root.TrimEnd('/'));
                 }
-                Process.Start("bash", Path.Combine(root, "stubs", "install-settings.sh") + " " + Portal + " " + logging).WaitForExit();
+                Process.Start("bash", Path.Combine(root, "stubs", "install-settings.sh") + " " + Portal + " " + settings).WaitForExit();
                 MainForm.mainForm = null;
                 ui = new Thread(() =>
                 {

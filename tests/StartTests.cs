@@ -1,7 +1,9 @@
 using DotNetBrowser.Browser.Dialogs.Handlers;
 using DotNetBrowser.Passwords.Handlers;
 using DotNetBrowser.Permissions.Handlers;
+using System;
 using System.IO;
+using System.Windows.Forms;
 using Xunit;
 using static PelnoMex.Tests.App;
 
@@ -22,6 +24,17 @@ namespace PelnoMex.Tests
             Assert.True(form.engine.Profiles.Default.Permissions.RequestPermissionHandler.Handle(new RequestPermissionParameters()).IsGranted);
             Assert.Equal(new[] { "en-US" }, form.engine.Profiles.Default.SpellChecker.DictionaryNames);
             Assert.Equal("pcapplication", form.browser.MainFrame.LocalStorage["source"]);
+        }
+
+        [Fact]
+        public void StartSettings_HotKeyTextIsTrimmed_NoAutoUpdateHidesCheckForUpdates()
+        {
+            var form = Start(hotKeys: " Shift+Win+K ", autoUpdate: "false");
+            Assert.False(Ui(() => MenuItem("checkForUpdatesToolStripMenuItem").Available));
+            Ui(() => form.Hide());
+            var hotKey = Message.Create(IntPtr.Zero, 0x0312, (IntPtr)1, (IntPtr)(((int)Keys.K << 16) | 12));
+            Ui(() => Call(Field(Field(form, "hook"), "window"), "WndProc", hotKey));
+            Assert.True(Ui(() => form.Visible));
         }
 
         [Fact]
