@@ -93,11 +93,16 @@ namespace PelnoMex.Tests
         }
 
         [Fact]
-        public void RunItemGo_MissingProgramIsReported()
+        public void RunItemGo_MissingProgramIsReported_PortalLinkWithTokenLeavesTheView()
         {
-            Start();
+            var form = Start();
             Task.Run(() => Bridge.RunItemGo("\"/nowhere/tool\" -x", true));
             Assert.Equal("Cannot find the application '/nowhere/tool'", Answer(DialogResult.OK));
+            // A portal link that carries a token is the system browser's (Mono can't start one here).
+            var page = form.browser.Url;
+            Task.Run(() => Bridge.RunItemGo(Portal + "/tickets?id=1&token=t"));
+            Assert.Equal("Cannot find the application '" + Portal + "/tickets?id=1&token=t'", Answer(DialogResult.OK));
+            Assert.Equal(page, form.browser.Url);
         }
 
         [Fact]

@@ -199,6 +199,10 @@ namespace PelnoMex.Tests
             Assert.Equal("the", form.browser.SelectedText);
             Assert.NotNull(choose("Add to Dictionary"));
             Assert.Contains("teh", form.engine.Profiles.Default.SpellChecker.CustomDictionary);
+
+            // With no selection no menu opens: the answer comes at once.
+            var none = form.browser.ShowContextMenuHandler.Handle(new ShowContextMenuParameters { SelectedText = "", SpellCheckMenu = new SpellCheckMenu { MisspelledWord = "teh" } });
+            Assert.True(none.Wait(5000));
         }
 
         [Fact]
