@@ -169,10 +169,12 @@ namespace PelnoMex.TrayIcon
                         NotifyIcon notifyIcon = mainForm.GetNotify();
                         notifyIcon.Visible = true;
                         ToolTipIcon icon = ToolTipIcon.Info;
-                        notifyIcon.BalloonTipClicked += (sender, e) =>
+                        notifyIcon.BalloonTipClicked -= mainForm.balloonTipClicked;
+                        mainForm.balloonTipClicked = (sender, e) =>
                         {
                             mainForm.checkForUpdatesToolStripMenuItem_Click(sender, e);
                         };
+                        notifyIcon.BalloonTipClicked += mainForm.balloonTipClicked;
                         notifyIcon.ShowBalloonTip(10000, mainForm._environment.PortalName, "A new version is available. Please click on Help > Check for Updates to download.", icon);
                     }
                     if (mainForm.IsLogging)
@@ -551,6 +553,7 @@ namespace PelnoMex.TrayIcon
         private string parameter = "";
         private ArrayList parameterBytes = new ArrayList();
         private CaptureForm captureForm;
+        private EventHandler balloonTipClicked;
         public string MessageStyle {get; set; } = "list";
         public string RenderingMethod { get; set; } = "hardware";
 
@@ -677,7 +680,7 @@ namespace PelnoMex.TrayIcon
                             {
                                 TargetUrl = TargetUrl.Replace("blob:", "");
                             }
-                            if (mainForm.IsLocalApp(TargetUrl))
+                            if (mainForm.IsPortalOrigin(p.Browser.Url) && mainForm.IsLocalApp(TargetUrl))
                             {
                                 string program = RealProgramPath(TargetUrl);
                                 program = Helpers.ReplaceEnvrionmentVariables(program);
@@ -761,7 +764,7 @@ namespace PelnoMex.TrayIcon
                         }
                         catch {}
                     });
-                    engine.Profiles.Default.Permissions.RequestPermissionHandler = new Handler<RequestPermissionParameters, RequestPermissionResponse>(p => RequestPermissionResponse.Grant());                    
+                    engine.Profiles.Default.Permissions.RequestPermissionHandler = new Handler<RequestPermissionParameters, RequestPermissionResponse>(p => IsPortalOrigin(p.Url) ? RequestPermissionResponse.Grant() : RequestPermissionResponse.Deny());                    
                     if (string.IsNullOrEmpty(environment.Language))
                     {
                         engine.Profiles.Default.SpellChecker.DictionaryNames = new List<string>() { "en-US" };
@@ -785,11 +788,15 @@ namespace PelnoMex.TrayIcon
                     {
                         for (int i = 0; i < 10; i++)
                         {
+                            Thread.Sleep(1000);
+                            if (!pnlInit.Visible || !mainForm.IsHandleCreated)
+                            {
+                                return;
+                            }
                             mainForm.Invoke((MethodInvoker)(() =>
                             {
                                 if (pnlInit.Visible)
                                 {
-                                    Thread.Sleep(1000);
                                     progressBar1.Value = progressBar1.Value + 10;
                                 }
                             }));
@@ -850,9 +857,12 @@ namespace PelnoMex.TrayIcon
             {
                 icon = ToolTipIcon.Warning;
             }
+            notifyIcon.BalloonTipClicked -= balloonTipClicked;
+            balloonTipClicked = null;
             if (!string.IsNullOrEmpty(message.Url))
             {
-                notifyIcon.BalloonTipClicked += (sender, e) => notifyIcon_BalloonTipClicked(sender, e, message.Url);
+                balloonTipClicked = (sender, e) => notifyIcon_BalloonTipClicked(sender, e, message.Url);
+                notifyIcon.BalloonTipClicked += balloonTipClicked;
             }
             notifyIcon.ShowBalloonTip(10000, message.Subject, message.Body, icon);            
         }
@@ -1365,7 +1375,7 @@ namespace PelnoMex.TrayIcon
                 if (response2.IsSuccessful)
                 {
                     ImpersonateDto dataObject = JsonConvert.DeserializeObject<ImpersonateDto>(JsonConvert.DeserializeObject<DataApiReturnResult>(response2.Content).data.ToString());
-                    string nextLink = dataObject.Host + "/access?email=" + dataObject.Email + "&url=" + mainForm.browser.Url + "&token=" + dataObject.Token + "&usertype=" + dataObject.UserType.ToString() + "&company=" + dataObject.CompanyId.ToString();
+                    string nextLink = dataObject.Host + "/access?email=" + Uri.EscapeDataString(dataObject.Email) + "&url=" + Uri.EscapeDataString(mainForm.browser.Url) + "&token=" + dataObject.Token + "&usertype=" + dataObject.UserType.ToString() + "&company=" + dataObject.CompanyId.ToString();
                     NavigateURL(nextLink);
                 }
             }
@@ -1438,17 +1448,35 @@ namespace PelnoMex.TrayIcon
                 {
                     Thread t = new Thread(new ThreadStart(delegate ()
                     {
-                        var client = new RestClient(_environment.DownloadLink);
-                        var request = new RestRequest("/", Method.Get);
-                        byte[] data = client.DownloadData(request);
                         string savePath = downloadsPath + @"\\ClientPortalUpdate.exe";
-                        File.WriteAllBytes(savePath, data);
+                        try
+                        {
+                            var client = new RestClient(_environment.DownloadLink);
+                            var request = new RestRequest("/", Method.Get);
+                            byte[] data = client.DownloadData(request);
+                            File.WriteAllBytes(savePath, data);
+                        }
+                        catch
+                        {
+                            mainForm.Invoke((MethodInvoker)(() =>
+                            {
+                                MessageBox.Show(this, "Unable to download the update.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            }));
+                            return;
+                        }
                         mainForm.Invoke((MethodInvoker)delegate ()
                         {
                             confirm = MessageBox.Show(this, "Download complete. Click OK to install, or Cancel to skip.", "Update", MessageBoxButtons.OKCancel, MessageBoxIcon.Information);
                             if (confirm == DialogResult.OK)
                             {
-                                Process.Start(savePath);
+                                try
+                                {
+                                    Process.Start(savePath);
+                                }
+                                catch
+                                {
+                                    MessageBox.Show(this, "Cannot find the application '" + savePath + "'", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                }
                             }
                         });
                     }));

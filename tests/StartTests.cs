@@ -21,7 +21,9 @@ namespace PelnoMex.Tests
             Assert.False(Ui(() => ((System.Windows.Forms.Control)Field(form, "pnlInit")).Visible));
             Assert.True(form.browser.SelectCertificateHandler.Handle(new SelectCertificateParameters()).IsCancelled);
             Assert.Equal(SavePasswordResponse.NeverSave, form.browser.Passwords.SavePasswordHandler.Handle(new SavePasswordParameters()));
-            Assert.True(form.engine.Profiles.Default.Permissions.RequestPermissionHandler.Handle(new RequestPermissionParameters()).IsGranted);
+            var permissions = form.engine.Profiles.Default.Permissions.RequestPermissionHandler;
+            Assert.True(permissions.Handle(new RequestPermissionParameters { Url = Portal + "/desktop" }).IsGranted);
+            Assert.False(permissions.Handle(new RequestPermissionParameters { Url = Portal.Replace("127.0.0.1", "localhost") + "/desktop" }).IsGranted);
             Assert.Equal(new[] { "en-US" }, form.engine.Profiles.Default.SpellChecker.DictionaryNames);
             Assert.Equal("pcapplication", form.browser.MainFrame.LocalStorage["source"]);
         }

@@ -69,8 +69,17 @@ namespace PelnoMex.Tests
             File.Delete(update);
             Handler(form, "checkForUpdatesToolStripMenuItem_Click");
             Assert.StartsWith("A new version is available.", Answer(DialogResult.OK));
-            Assert.StartsWith("Download complete.", Answer(DialogResult.Cancel));
+            Assert.StartsWith("Download complete.", Answer(DialogResult.OK));
             Assert.Equal(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(App).Assembly.Location), "www", "downloads", "ClientPortalSetup.exe")), File.ReadAllBytes(update));
+            // The stand-in installer can't run here: the program reports the installer it started.
+            Assert.Equal("Cannot find the application '" + form.downloadsPath + @"\\ClientPortalUpdate.exe'", Answer(DialogResult.OK));
+
+            var link = form._environment.DownloadLink;
+            form._environment.DownloadLink = Portal + "/downloads/missing.exe";
+            Handler(form, "checkForUpdatesToolStripMenuItem_Click");
+            Assert.StartsWith("A new version is available.", Answer(DialogResult.OK));
+            Assert.Equal("Unable to download the update.", Answer(DialogResult.OK));
+            form._environment.DownloadLink = link;
 
             var version = form._environment.CurrentVersion;
             form._environment.CurrentVersion = Application.ProductVersion;
@@ -108,7 +117,7 @@ namespace PelnoMex.Tests
             Handler(form, "openWebAppToolStripMenuItem_Click");
             // Mono can't hand a URL to the desktop's browser: the program reports the link it started.
             var started = Answer(DialogResult.OK);
-            Assert.StartsWith("Cannot find the application '" + Portal + "/access?email=admin@example.com&url=" + Portal, started);
+            Assert.StartsWith("Cannot find the application '" + Portal + "/access?email=admin%40example.com&url=" + Uri.EscapeDataString(Portal), started);
             Assert.EndsWith("&usertype=2&company=1'", started);
 
             form._environment.CompanyId = 0;
@@ -134,9 +143,18 @@ namespace PelnoMex.Tests
             var form = Start();
             Environment.SetEnvironmentVariable("Temp", Temp);
             Recorder("popup.sh");
-            Assert.True(form.browser.CreatePopupHandler.Handle(new CreatePopupParameters { TargetUrl = "%Temp%/popup.sh" }).IsSuppressed);
+            Recorder("other-site.sh");
+            var startedBefore = Started().Length;
+            var otherSite = form.engine.CreateBrowser();
+            var otherPage = Portal.Replace("127.0.0.1", "localhost") + "/tickets";
+            otherSite.Navigation.LoadUrl(otherPage);
+            WaitFor(() => otherSite.Url == otherPage);
+            Assert.False(form.browser.CreatePopupHandler.Handle(new CreatePopupParameters { Browser = otherSite, TargetUrl = "%Temp%/other-site.sh" }).IsSuppressed);
+            otherSite.Dispose();
+            Assert.True(form.browser.CreatePopupHandler.Handle(new CreatePopupParameters { Browser = form.browser, TargetUrl = "%Temp%/popup.sh" }).IsSuppressed);
             WaitFor(() => Started().Contains(Temp + "/popup.sh"));
-            Assert.False(form.browser.CreatePopupHandler.Handle(new CreatePopupParameters { TargetUrl = Portal + "/tickets" }).IsSuppressed);
+            Assert.DoesNotContain("other-site.sh", Started().Substring(startedBefore));
+            Assert.False(form.browser.CreatePopupHandler.Handle(new CreatePopupParameters { Browser = form.browser, TargetUrl = Portal + "/tickets" }).IsSuppressed);
 
             var popup = form.engine.CreateBrowser();
             form.browser.OpenPopupHandler.Handle(new OpenPopupParameters { PopupBrowser = popup, Rectangle = new Rectangle(new Point(50, 60), new Size(400, 300)) });

@@ -133,6 +133,7 @@ namespace DotNetBrowser.Permissions.Handlers
 {
     public class RequestPermissionParameters
     {
+        public string Url { get; set; }
     }
 
     public class RequestPermissionResponse
@@ -142,6 +143,11 @@ namespace DotNetBrowser.Permissions.Handlers
         public static RequestPermissionResponse Grant()
         {
             return new RequestPermissionResponse { IsGranted = true };
+        }
+
+        public static RequestPermissionResponse Deny()
+        {
+            return new RequestPermissionResponse();
         }
     }
 }
@@ -197,6 +203,7 @@ namespace DotNetBrowser.Browser.Handlers
 {
     public class CreatePopupParameters
     {
+        public IBrowser Browser { get; set; }
         public string TargetUrl { get; set; }
     }
 
