@@ -858,7 +858,6 @@ namespace PelnoMex.TrayIcon
                 icon = ToolTipIcon.Warning;
             }
             notifyIcon.BalloonTipClicked -= balloonTipClicked;
-            balloonTipClicked = null;
             if (!string.IsNullOrEmpty(message.Url))
             {
                 balloonTipClicked = (sender, e) => notifyIcon_BalloonTipClicked(sender, e, message.Url);
