@@ -683,7 +683,7 @@ namespace PelnoMex.TrayIcon
                             if (mainForm.IsPortalOrigin(p.Browser.Url) && mainForm.IsLocalApp(TargetUrl))
                             {
                                 string program = RealProgramPath(TargetUrl);
-                                program = Helpers.ReplaceEnvrionmentVariables(program);
+                                program = Helpers.ReplaceEnvironmentVariables(program);
                                 try
                                 {
                                     Process.Start(program);
@@ -818,7 +818,7 @@ namespace PelnoMex.TrayIcon
                     });
                 }, TaskScheduler.FromCurrentSynchronizationContext());
 
-                FormClosing += MainFrom_FormClosing;
+                FormClosing += MainForm_FormClosing;
                 if (environment.IsUserAutoUpdate == false)
                 {
                     checkForUpdatesToolStripMenuItem.Visible = false;
@@ -987,7 +987,7 @@ namespace PelnoMex.TrayIcon
             }
         }
 
-        private void MainFrom_FormClosing(object sender, FormClosingEventArgs e)
+        private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (!mainForm.isExiting)
             {
@@ -1009,7 +1009,7 @@ namespace PelnoMex.TrayIcon
                         File.Delete(screenshotFile);
                     }
                 }
-                FormClosing -= MainFrom_FormClosing;
+                FormClosing -= MainForm_FormClosing;
                 browser?.Dispose();
                 engine?.Dispose();
             }
@@ -1081,7 +1081,7 @@ namespace PelnoMex.TrayIcon
             if (IsLocalApp(program))
             {
                 string start = RealProgramPath(program);
-                start = Helpers.ReplaceEnvrionmentVariables(start);
+                start = Helpers.ReplaceEnvironmentVariables(start);
                 try
                 {
                     string options = "";
@@ -1413,7 +1413,7 @@ namespace PelnoMex.TrayIcon
 
         public void SendDiagnostics(TicketSendDto ticketInfo)
         {
-            var diagnostic = Diagnostics.GetDiagosticHTML(false);
+            var diagnostic = Diagnostics.GetDiagnosticHTML(false);
             if (!string.IsNullOrEmpty(diagnostic))
             {
                 var client = new RestClient(mainForm.portalPage);

@@ -11,7 +11,7 @@ namespace PelnoMex.Common
         /// <summary>
         /// An HTML report of this machine; withProcesses adds the running processes.
         /// </summary>
-        public static string GetDiagosticHTML(bool withProcesses)
+        public static string GetDiagnosticHTML(bool withProcesses)
         {
             var html = new StringBuilder("<html><head><title>Diagnostics</title></head><body><h1>Diagnostics of " + WebUtility.HtmlEncode(Environment.MachineName) + "</h1><table>");
             Row(html, "Machine", Environment.MachineName);

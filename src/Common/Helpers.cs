@@ -31,7 +31,7 @@ namespace PelnoMex.Common
             }
         }
 
-        public static string ReplaceEnvrionmentVariables(string path)
+        public static string ReplaceEnvironmentVariables(string path)
         {
             return Environment.ExpandEnvironmentVariables(path);
         }
