@@ -521,9 +521,9 @@ namespace PelnoMex.TrayIcon
             }
         }
 
-        public class MySR : ToolStripSystemRenderer
+        public class BorderlessToolStripRenderer : ToolStripSystemRenderer
         {
-            public MySR() { }
+            public BorderlessToolStripRenderer() { }
 
             protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs e)
             {
@@ -839,7 +839,7 @@ namespace PelnoMex.TrayIcon
                 }
                 
                 MainForm_Resize(null, null);
-                toolStrip1.Renderer = new MySR();
+                toolStrip1.Renderer = new BorderlessToolStripRenderer();
             }
         }
 
