@@ -279,18 +279,18 @@ namespace PelnoMex.TrayIcon
             {
                 if (mainForm.isFirstLoad)
                 {
-                    var client3 = new RestClient(mainForm.portalPage);
-                    var request3 = new RestRequest("/api/marketing/broadcast/recent", Method.Get);
-                    request3.AddHeader("Authorization", $"Bearer {token}");
-                    var resp3 = client3.Execute(request3);
-                    if (resp3.IsSuccessful)
+                    var client = new RestClient(mainForm.portalPage);
+                    var request = new RestRequest("/api/marketing/broadcast/recent", Method.Get);
+                    request.AddHeader("Authorization", $"Bearer {token}");
+                    var response = client.Execute(request);
+                    if (response.IsSuccessful)
                     {
-                        List<PartnerBroadcastMessageDto> dataObject2 = JsonConvert.DeserializeObject<List<PartnerBroadcastMessageDto>>(JsonConvert.DeserializeObject<DataApiReturnResult>(resp3.Content).data.ToString());
-                        if (dataObject2 != null)
+                        List<PartnerBroadcastMessageDto> messages = JsonConvert.DeserializeObject<List<PartnerBroadcastMessageDto>>(JsonConvert.DeserializeObject<DataApiReturnResult>(response.Content).data.ToString());
+                        if (messages != null)
                         {
-                            for (int m = dataObject2.Count; m > 0; m--)
+                            for (int m = messages.Count; m > 0; m--)
                             {
-                                NewAlert(JsonConvert.SerializeObject(dataObject2[m - 1]));
+                                NewAlert(JsonConvert.SerializeObject(messages[m - 1]));
                             }
                         }
                     }
@@ -462,25 +462,25 @@ namespace PelnoMex.TrayIcon
                     var ticketInfo = JsonConvert.DeserializeObject<TicketSendDto>(jsonObject);
                     if (ticketInfo.isScreenshot)
                     {
-                        var t1 = new Thread(delegate ()
+                        var screenshotThread = new Thread(delegate ()
                          {
                              mainForm.CaptureNow(ticketInfo);
                          })
                         {
                             IsBackground = true
                         };
-                        t1.Start();
+                        screenshotThread.Start();
                     }
                     if (mainForm._environment.IsDiagnostics)
                     {
-                        var t2 = new Thread(delegate ()
+                        var diagnosticsThread = new Thread(delegate ()
                          {
                              mainForm.SendDiagnostics(ticketInfo);
                          })
                         {
                             IsBackground = true
                         };
-                        t2.Start();
+                        diagnosticsThread.Start();
                     }
                 });
             }
@@ -494,12 +494,12 @@ namespace PelnoMex.TrayIcon
                 {
                     var ticketInfo = JsonConvert.DeserializeObject<TicketSendDto>(jsonObject);
                     var client = new RestClient(mainForm.portalPage);
-                    var request2 = new RestRequest("/api/catalog/tickets/endpoint", Method.Post);
-                    request2.AddQueryParameter("ticketId", ticketInfo.ticketId, true);
-                    request2.AddQueryParameter("companyId", ticketInfo.companyId, true);
-                    request2.AddHeader("Authorization", $"Bearer {mainForm._environment.Token}");
-                    request2.AddJsonBody(mainForm._info);
-                    client.Execute(request2);
+                    var request = new RestRequest("/api/catalog/tickets/endpoint", Method.Post);
+                    request.AddQueryParameter("ticketId", ticketInfo.ticketId, true);
+                    request.AddQueryParameter("companyId", ticketInfo.companyId, true);
+                    request.AddHeader("Authorization", $"Bearer {mainForm._environment.Token}");
+                    request.AddJsonBody(mainForm._info);
+                    client.Execute(request);
                 }
             }
 
@@ -784,7 +784,7 @@ namespace PelnoMex.TrayIcon
                     lblInit.Text = "Initializing portal...";
                     pnlInit.Visible = true;
                     pnlInit.Update();
-                    Thread t1 = new Thread(() => 
+                    Thread progressThread = new Thread(() => 
                     {
                         for (int i = 0; i < 10; i++)
                         {
@@ -810,7 +810,7 @@ namespace PelnoMex.TrayIcon
                             }
                         }));
                     });
-                    t1.Start();
+                    progressThread.Start();
                     mainForm.engine.Profiles.Default.HttpCache.Clear().ContinueWith((clr) =>
                     {
                         pnlInit.Visible = false;
@@ -1367,13 +1367,13 @@ namespace PelnoMex.TrayIcon
             {
                 var client = new RestClient(mainForm.portalPage);
                 client.AddDefaultHeader("Content-Type", "application/json");
-                var request2 = new RestRequest("/api/user/accounts", Method.Post);
-                request2.AddHeader("Authorization", $"Bearer {mainForm._environment.Token}");
-                request2.AddJsonBody(new SwitchAccountDto() { CompanyId = mainForm._environment.CompanyId });
-                var response2 = client.Execute(request2);
-                if (response2.IsSuccessful)
+                var request = new RestRequest("/api/user/accounts", Method.Post);
+                request.AddHeader("Authorization", $"Bearer {mainForm._environment.Token}");
+                request.AddJsonBody(new SwitchAccountDto() { CompanyId = mainForm._environment.CompanyId });
+                var response = client.Execute(request);
+                if (response.IsSuccessful)
                 {
-                    ImpersonateDto dataObject = JsonConvert.DeserializeObject<ImpersonateDto>(JsonConvert.DeserializeObject<DataApiReturnResult>(response2.Content).data.ToString());
+                    ImpersonateDto dataObject = JsonConvert.DeserializeObject<ImpersonateDto>(JsonConvert.DeserializeObject<DataApiReturnResult>(response.Content).data.ToString());
                     string nextLink = dataObject.Host + "/access?email=" + Uri.EscapeDataString(dataObject.Email) + "&url=" + Uri.EscapeDataString(mainForm.browser.Url) + "&token=" + dataObject.Token + "&usertype=" + dataObject.UserType.ToString() + "&company=" + dataObject.CompanyId.ToString();
                     NavigateURL(nextLink);
                 }
