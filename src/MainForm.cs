@@ -168,14 +168,13 @@ namespace PelnoMex.TrayIcon
                     {
                         NotifyIcon notifyIcon = mainForm.GetNotify();
                         notifyIcon.Visible = true;
-                        ToolTipIcon icon = ToolTipIcon.Info;
                         notifyIcon.BalloonTipClicked -= mainForm.balloonTipClicked;
                         mainForm.balloonTipClicked = (sender, e) =>
                         {
                             mainForm.checkForUpdatesToolStripMenuItem_Click(sender, e);
                         };
                         notifyIcon.BalloonTipClicked += mainForm.balloonTipClicked;
-                        notifyIcon.ShowBalloonTip(10000, mainForm._environment.PortalName, "A new version is available. Please click on Help > Check for Updates to download.", icon);
+                        notifyIcon.ShowBalloonTip(10000, mainForm._environment.PortalName, "A new version is available. Please click on Help > Check for Updates to download.", ToolTipIcon.Info);
                     }
                     if (mainForm.IsLogging)
                     {
@@ -1186,10 +1185,10 @@ namespace PelnoMex.TrayIcon
                     captureForm = new CaptureForm();
                 }
                 captureForm.InvokeDialog();
-                Image i = captureForm.GetCurrentImage();
-                if (captureForm.GetCurrentImage() != null)
+                Image image = captureForm.GetCurrentImage();
+                if (image != null)
                 {
-                    i.Save(screenshotFile, ImageFormat.Jpeg);
+                    image.Save(screenshotFile, ImageFormat.Jpeg);
                     mainForm.browser.MainFrame.LocalStorage["screenshot"] = screenshotFile;
                     mainForm.Cursor = Cursors.WaitCursor;
                     SendScreenshot(ticketInfo);
