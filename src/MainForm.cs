@@ -553,6 +553,7 @@ namespace PelnoMex.TrayIcon
         private ArrayList parameterBytes = new ArrayList();
         private CaptureForm captureForm;
         private EventHandler balloonTipClicked;
+        private readonly object logLock = new object();
         public string MessageStyle {get; set; } = "list";
         public string RenderingMethod { get; set; } = "hardware";
 
@@ -583,7 +584,10 @@ namespace PelnoMex.TrayIcon
         {
             if (IsLogging)
             {
-                File.AppendAllText(downloadsPath + @"\clientlogging.log", message + ".\r\n");
+                lock (logLock)
+                {
+                    File.AppendAllText(downloadsPath + @"\clientlogging.log", message + ".\r\n");
+                }
             }
         }
 
