@@ -522,8 +522,6 @@ namespace PelnoMex.TrayIcon
 
         public class BorderlessToolStripRenderer : ToolStripSystemRenderer
         {
-            public BorderlessToolStripRenderer() { }
-
             protected override void OnRenderToolStripBorder(ToolStripRenderEventArgs e)
             {
             }
