@@ -1605,7 +1605,7 @@ namespace PelnoMex.TrayIcon
             // exitToolStripMenuItem
             // 
             this.exitToolStripMenuItem.Name = "exitToolStripMenuItem";
-            this.exitToolStripMenuItem.ShortcutKeys = ((Keys)((Keys.Alt | Keys.F4)));
+            this.exitToolStripMenuItem.ShortcutKeys = Keys.Alt | Keys.F4;
             this.exitToolStripMenuItem.ShowShortcutKeys = false;
             this.exitToolStripMenuItem.Size = new Size(272, 40);
             this.exitToolStripMenuItem.Text = "Exit";
